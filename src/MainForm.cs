@@ -377,7 +377,7 @@ namespace AutoOptimizer
 					while (cr.ReadNextRecord())
 					{
 						var baseName = cr["Base"];
-						var config = ScrubConfig(cr["Collab"]);
+						var config = cr["Collab"] == "" ? "" : ScrubConfig(cr["Collab"]);
 						var cloud = cr["Cloud"];
 						if (config != "")
 						{
