@@ -152,6 +152,8 @@ namespace ScanHost
 				.Skip(Number(form["SkipDays"])).Take(Number(form["DaysOfTest"])).OrderBy(date => date).ToList();
 			var up = form["SuccessDirectionUp"] == "True";
 			var percent = form["SuccessTypePercent"] == "True";
+			var entryStart = Number(form["EntryTimeStart"]);
+			var entryEnd = Number(form["EntryTimeEnd"]);
 
 			var csv = new StringBuilder("Symbol,Entry Time,Entry Price,Exit Price,Profit" +
 			                            string.Concat(columns.Select(column => "," + column)) + "\n");
@@ -161,8 +163,8 @@ namespace ScanHost
 			{
 				var time = Time(row);
 				var minute = time.Hour * 60 + time.Minute;
-				if (!dates.Contains(time.Date) || minute < Number(form["EntryTimeStart"]) ||
-				    minute > Number(form["EntryTimeEnd"]) || !Passes(condition, header, row))
+				if (!dates.Contains(time.Date) || minute < entryStart || minute > entryEnd ||
+				    !Passes(condition, header, row))
 					continue;
 				double entry = Value(row[2]), exit = Value(row[3]);
 				var profit = up ? exit - entry : entry - exit;
