@@ -212,11 +212,10 @@ namespace AutoOptimizer
 
 			var options = new MainForm.Options();
 			var commandLineResults = Parser.Default.ParseArguments<MainForm.Options>(args).WithParsed(parsed => options = parsed);
-			// Exit only posts a quit, so the constructor keeps running with default options.
 			if (commandLineResults.Tag == ParserResultType.NotParsed)
 			{
 				LogMessage("Application exited since command line arguments couldn\'t be parsed.");
-				System.Windows.Forms.Application.Exit();
+				System.Environment.Exit(1);
 			}
 
 			_options = options;
@@ -646,12 +645,12 @@ namespace AutoOptimizer
 				oddsMakerStrategy.PercentComplete = 0;
 			}
 
-			// Add throws if GetOddsMaker hands back an oddsmaker instance that is already a key.
-			_oddsMakers.Add(oddsMaker, oddsMakerStrategy);
-			_started.Add(oddsMakerStrategy);
-			int started = _started.Count;
 			this.InvokeIfRequired(() =>
 			{
+				// Add throws if GetOddsMaker hands back an oddsmaker instance that is already a key.
+				_oddsMakers.Add(oddsMaker, oddsMakerStrategy);
+				_started.Add(oddsMakerStrategy);
+				int started = _started.Count;
 				listBoxMessages.Items.Add("Started OddsMaker for strategy: " + oddsMakerStrategy.Name + " (" +
 				                          started + ")");
 			});
@@ -791,7 +790,7 @@ namespace AutoOptimizer
 				                                        strategy.Config + "|" + direction + "|" +
 				                                        timeframe + "|" +
 				                                        holdDays);
-				_completed.Add(strategy.Name);
+				this.InvokeIfRequired(() => _completed.Add(strategy.Name));
 				LogMessage("Done processing CSV records for strategy: " + strategy.Name);
 			}
 			catch (Exception ex)
@@ -1044,12 +1043,21 @@ namespace AutoOptimizer
 				            ServerFormats.ToTimeT(finishTime) + "&num_strategies=" + numStrategies +
 				            "&hostname=" + hostname + "&output_dir=" + folderName + "&stage=" + _stage +
 				            "&strategies_complete=" + strategiesComplete + "&status=" + status;
-				var webClient = new WebClient();
-				// This call is synchronous, so the caller waits on the status service on every
-				// report that is sent.
-				var response = webClient.DownloadString(trUrl);
-				_lastReportedStatus = DateTime.Now;
-				if (percentComplete == 100) _reportedCompletion = true;
+				using (var webClient = new WebClient())
+				{
+					try
+					{
+						// This call is synchronous, so the caller waits on the status service on every
+						// report that is sent.
+						var response = webClient.DownloadString(trUrl);
+						_lastReportedStatus = DateTime.Now;
+						if (percentComplete == 100) _reportedCompletion = true;
+					}
+					catch (WebException ex)
+					{
+						LogMessage("Couldn't report status: " + ex.Message);
+					}
+				}
 			}
 		}
 
@@ -1063,7 +1071,7 @@ namespace AutoOptimizer
 			if (now.ToString("yyyyMMdd") == _usingDate.ToString("yyyyMMdd") || now < _usingDate)
 				return 0;
 
-			int skip = Utils.BusinessDaysUntil(GetLatestTradingDate(), _usingDate, null);
+			int skip = Utils.BusinessDaysUntil(now, _usingDate, null);
 			return skip;
 		}
 

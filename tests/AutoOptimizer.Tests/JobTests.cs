@@ -89,6 +89,17 @@ namespace AutoOptimizer.Tests
 		}
 
 		[Fact]
+		public void OddsMakerFinishesWhenTheStatusServiceIsDown()
+		{
+			using (var run = new ProgramRun(statusServiceDown: true))
+			{
+				run.RunToExit("--oddsmaker");
+				Assert.Contains("Couldn't report status: ", run.Log);
+				Assert.Equal(3, Directory.GetFiles(run.Output, "*.config.txt").Length);
+			}
+		}
+
+		[Fact]
 		public void SortingDisabledWritesTheTradesAsTheServerSentThem()
 		{
 			using (var run = new ProgramRun())
@@ -101,16 +112,22 @@ namespace AutoOptimizer.Tests
 			}
 		}
 
+		/// <summary>
+		/// The chosen date is two business days before today's trading date, so the server skips back two days:
+		/// from ScanHost's newest history day, 2026-12-11, to 2026-12-09. The link and the output folder are
+		/// those of the trading date before the chosen one.
+		/// </summary>
 		[Fact]
-		public void OutOfSampleBaseTestsOneDayOfTheLinkSavedForTheDate()
+		public void OutOfSampleBaseTestsTheChosenDayOfTheLinkSavedForTheDayBefore()
 		{
 			using (var run = new ProgramRun())
 			{
-				run.Write("basecloudlink.20261208.txt", ProgramRun.SeededCode);
-				run.RunToExit("--oddsmaker_oosbase", "2026-12-09");
-				var csv = run.ReadOnly("Low Float Long.oosbase.csv", Path.Combine("oosperformance", "20261208"));
+				var linkDate = ProgramRun.TradingDaysAgo(3).ToString("yyyyMMdd");
+				run.Write("basecloudlink." + linkDate + ".txt", ProgramRun.SeededCode);
+				run.RunToExit("--oddsmaker_oosbase", ProgramRun.TradingDaysAgo(2).ToString("yyyy-MM-dd"));
+				var csv = run.ReadOnly("Low Float Long.oosbase.csv", Path.Combine("oosperformance", linkDate));
 				Assert.NotEmpty(Rows(csv));
-				Assert.Single(Rows(csv).Select(row => Column(csv, row, "Entry Time").Substring(0, 10)).Distinct());
+				Assert.All(Rows(csv), row => Assert.StartsWith("2026-12-09 ", Column(csv, row, "Entry Time")));
 			}
 		}
 
@@ -119,10 +136,11 @@ namespace AutoOptimizer.Tests
 		{
 			using (var run = new ProgramRun())
 			{
-				run.Write("basecloudlink.20261208.txt", ProgramRun.SeededCode);
+				var linkDate = ProgramRun.TradingDaysAgo(3);
+				run.Write("basecloudlink." + linkDate.ToString("yyyyMMdd") + ".txt", ProgramRun.SeededCode);
 				run.Write("optimal_strategies.2026-12-08.csv", Optimized);
-				run.RunToExit("--oddsmaker_oosopt", "2026-12-09");
-				var csv = run.ReadOnly("Low Float Long.oosopt.csv", Path.Combine("oosperformance", "20261208"));
+				run.RunToExit("--oddsmaker_oosopt", ProgramRun.TradingDaysAgo(2).ToString("yyyy-MM-dd"));
+				var csv = run.ReadOnly("Low Float Long.oosopt.csv", Path.Combine("oosperformance", linkDate.ToString("yyyyMMdd")));
 				Assert.NotEmpty(Rows(csv));
 				Assert.All(Rows(csv), row => Assert.True(double.Parse(Column(csv, row, "Float")) <= 100));
 			}

@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Threading;
 using Xunit;
 
@@ -23,7 +25,8 @@ namespace AutoOptimizer.Tests
 		private readonly ScanHost.Server _scanHost;
 		private readonly string _scanHostUrl;
 
-		public ProgramRun()
+		/// <param name="statusServiceDown">REPORT_STATUS_URL points at a loopback port where nothing listens.</param>
+		public ProgramRun(bool statusServiceDown = false)
 		{
 			ScanHostData = Path.Combine(Output, "scanhost");
 			foreach (var file in Directory.GetFiles(Path.Combine(ExeDirectory, "data"), "*", SearchOption.AllDirectories))
@@ -33,20 +36,43 @@ namespace AutoOptimizer.Tests
 				File.Copy(file, copy);
 			}
 
-			var listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-			listener.Stop();
+			var port = FreePort();
 			_scanHostUrl = "http://127.0.0.1:" + port + "/";
+			var reportStatusUrl = (statusServiceDown ? "http://127.0.0.1:" + FreePort() + "/" : _scanHostUrl) + "report_om_status";
 			_scanHost = new ScanHost.Server(port, ScanHostData);
 			_scanHost.Start();
 			File.WriteAllText(Path.Combine(ExeDirectory, _configFile),
 				"<CONFIG><APP_NAME VALUE=\"AutoOptimizer\" /><USERNAME VALUE=\"user\" /><PASSWORD VALUE=\"password\" />" +
 				"<SERVER HOST=\"127.0.0.1\" PORT=\"" + port + "\" /><OUTPUT_DIRECTORY VALUE=\"" + Output + "\" />" +
-				"<REPORT_STATUS_URL VALUE=\"" + _scanHostUrl + "report_om_status\" />" +
+				"<REPORT_STATUS_URL VALUE=\"" + reportStatusUrl + "\" />" +
 				"<PRE_OPTIMIZED_STRATEGIES_FILE VALUE=\"" + Path.Combine(Output, "pre.csv") + "\" />" +
 				"<BASE_STRATEGIES_CLOUD_LINK_FILE VALUE=\"" + Path.Combine(Output, "link.txt") + "\" /></CONFIG>");
 			Write("link.txt", SeededCode);
+		}
+
+		private static int FreePort()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			return port;
+		}
+
+		/// <summary>The day that lies this many business days before the program's latest trading date now.</summary>
+		public static DateTime TradingDaysAgo(int days)
+		{
+			var form = FormatterServices.GetUninitializedObject(typeof(MainForm));
+			var date = ((DateTime)typeof(MainForm).GetMethod("GetLatestTradingDate", BindingFlags.NonPublic | BindingFlags.Instance)
+				.Invoke(form, new object[] { DateTime.Now })).Date;
+			while (days > 0)
+			{
+				date = date.AddDays(-1);
+				if (date.DayOfWeek != DayOfWeek.Saturday && date.DayOfWeek != DayOfWeek.Sunday)
+					days--;
+			}
+
+			return date;
 		}
 
 		public string Log

@@ -173,12 +173,12 @@ namespace AutoOptimizer.Tests
 		}
 
 		[Fact]
-		public void AnOutOfSampleRequestTestsOneDayBackFromTheChosenDate()
+		public void AnOutOfSampleRequestTestsOneDaySkippedBackFromTodayToTheChosenDate()
 		{
 			var form = Form("_doingOddsMakerPreOptimized", true, "_oddsMakerOutOfSampleBase", true,
-				"_usingDate", new DateTime(2026, 12, 9));
+				"_usingDate", ProgramRun.TradingDaysAgo(2));
 			var request = (OddsMakerRequest)Call(form, "GetOddsMakerRequest", new Memento { DaysOfTest = 4 }, "form=1");
-			Assert.Equal(new[] { 1, 1 }, new[] { request.DaysOfTest, request.SkipDays });
+			Assert.Equal(new[] { 1, 2 }, new[] { request.DaysOfTest, request.SkipDays });
 		}
 
 		[Fact]
