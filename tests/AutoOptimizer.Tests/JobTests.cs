@@ -136,11 +136,11 @@ namespace AutoOptimizer.Tests
 		{
 			using (var run = new ProgramRun())
 			{
-				var linkDate = ProgramRun.TradingDaysAgo(3);
-				run.Write("basecloudlink." + linkDate.ToString("yyyyMMdd") + ".txt", ProgramRun.SeededCode);
+				var linkDate = ProgramRun.TradingDaysAgo(3).ToString("yyyyMMdd");
+				run.Write("basecloudlink." + linkDate + ".txt", ProgramRun.SeededCode);
 				run.Write("optimal_strategies.2026-12-08.csv", Optimized);
 				run.RunToExit("--oddsmaker_oosopt", ProgramRun.TradingDaysAgo(2).ToString("yyyy-MM-dd"));
-				var csv = run.ReadOnly("Low Float Long.oosopt.csv", Path.Combine("oosperformance", linkDate.ToString("yyyyMMdd")));
+				var csv = run.ReadOnly("Low Float Long.oosopt.csv", Path.Combine("oosperformance", linkDate));
 				Assert.NotEmpty(Rows(csv));
 				Assert.All(Rows(csv), row => Assert.True(double.Parse(Column(csv, row, "Float")) <= 100));
 			}
