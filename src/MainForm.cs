@@ -24,17 +24,6 @@ using static CyleNia.XML.XmlHelper;
 
 namespace AutoOptimizer
 {
-	using System;
-	using System.Collections.Generic;
-	using System.Linq;
-	using System.Windows.Forms;
-	using CyleNia.TIProData;
-	using CyleNia.TIProData.Configuration;
-	using CyleNia.TIProData.Interfaces;
-	using CyleNia.TIProGUI;
-	using CyleNia.XML;
-	using QueryParameter = System.Collections.Specialized.NameValueCollection;
-
 	public partial class MainForm : Form
 	{
 		private class Options
@@ -2050,7 +2039,7 @@ namespace AutoOptimizer
 
 			// ParseQueryString on the full URL makes the first key include the path up to "?", so
 			// that first pair never counts as a "show" key.
-			QueryParameter query = HttpUtility.ParseQueryString(config);
+			NameValueCollection query = HttpUtility.ParseQueryString(config);
 			var hasSmartStop = false;
 			var lastShowNumber = 0;
 			foreach (var key in query.AllKeys)
