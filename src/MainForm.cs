@@ -227,8 +227,8 @@ namespace AutoOptimizer
 			MultiStrategy.RegisterLayout();
 			AlertForm.RegisterLayout();
 
-			GuiEnvironment.FormLayoutRestoredCode = new Action<Form, object>(FormRestored);
-			GuiEnvironment.MultiStrategyRestoredCode = new Action<MultiStrategy>(MultiStrategyFormRestored);
+			GuiEnvironment.FormLayoutRestoredCode = FormRestored;
+			GuiEnvironment.MultiStrategyRestoredCode = MultiStrategyFormRestored;
 
 			_layoutManager = LayoutManager.Instance();
 
@@ -819,10 +819,8 @@ namespace AutoOptimizer
 					// DeduplicateTrades and the dictionary lookup below can distinguish trades.
 					for (var c = 0; c < headers.Length; ++c)
 					{
-						// Convert the Header to a string
-						var headerKey = $@"{headers[c]}";
 						// Save each column value on the trade, keyed by its header.
-						trade.AddFilter(headerKey, cr[c]);
+						trade.AddFilter(headers[c], cr[c]);
 					}
 
 					// Track order by timestamp
@@ -950,8 +948,7 @@ namespace AutoOptimizer
 				comma = ",";
 			}
 
-			double percentComplete =.0;
-			percentComplete = (totalPercentComplete / (numStrategies * 100)) * 100;
+			double percentComplete = (totalPercentComplete / (numStrategies * 100)) * 100;
 			// A drop is only logged, to compare the old and new per-strategy breakdowns; the lower
 			// value is still shown and reported.
 			if (percentComplete < _lastPercentComplete)
@@ -1060,8 +1057,7 @@ namespace AutoOptimizer
 			if (now.ToString("yyyyMMdd") == _usingDate.ToString("yyyyMMdd") || now < _usingDate)
 				return 0;
 
-			int skip = Utils.BusinessDaysUntil(now, _usingDate, null);
-			return skip;
+			return Utils.BusinessDaysUntil(now, _usingDate, null);
 		}
 
 		/// <summary>
@@ -1310,9 +1306,7 @@ namespace AutoOptimizer
 			GuiEnvironment.Add("", _connectionMaster);
 
 			// Used to get the days back count for OM
-			_generalInfo =
-				GuiEnvironment.GetGeneralInfo((CyleNia.TIProData.Interfaces.ISendManager)_connectionMaster
-					.SendManager);
+			_generalInfo = GuiEnvironment.GetGeneralInfo(_connectionMaster.SendManager);
 			WriteBaseCloudLinkFile();
 		}
 
@@ -1356,8 +1350,7 @@ namespace AutoOptimizer
 		/// </summary>
 		private bool LooksLikeCloudLink(string value)
 		{
-			var length = value.Length;
-			return length == 32;
+			return value.Length == 32;
 		}
 
 		/// <summary>
