@@ -541,8 +541,8 @@ namespace AutoOptimizer
             // fetch LAYOUT node
             var layoutXml = Node(Node(Get(body), 0), "LAYOUT");
             var clearPrevious = Property(layoutXml, "CLEAR_PREVIOUS", false);
-            var routputXml = Get(System.Text.Encoding.UTF8.GetBytes(XmlHelper.Text(layoutXml, "")));
-            if (routputXml == null) {
+            var layoutDocument = Get(System.Text.Encoding.UTF8.GetBytes(XmlHelper.Text(layoutXml, "")));
+            if (layoutDocument == null) {
                 var e = new StringBuilder("Unable to load this item.");
 				if (XmlHelper.Text(layoutXml, "") == "")
 					e.Append(" (Not found.)");
@@ -558,10 +558,10 @@ namespace AutoOptimizer
 				// restored into live windows, which triggers FormRestored and
 				// MultiStrategyFormRestored.
 				if (_doingOddsmaker)
-					_oddsMakerStrategies = GetOddsMakerRequests(routputXml);
+					_oddsMakerStrategies = GetOddsMakerRequests(layoutDocument);
 				else
 				{
-					XmlNode firstNode = Node(routputXml, 0);
+					XmlNode firstNode = Node(layoutDocument, 0);
 					LogMessage("[LoadImportCommandResponse] Loading this layout: " +
 					           firstNode.OuterXml);
 					this.InvokeIfRequired(() =>
@@ -2205,8 +2205,8 @@ namespace AutoOptimizer
 			var files = Directory.GetFiles(_outputDirectory);
 			if (files.Length > 0)
 			{
-				List<string> csvDecorated = files.OrderBy(x => x).ToList();
-				foreach (var file in csvDecorated)
+				List<string> sortedFiles = files.OrderBy(x => x).ToList();
+				foreach (var file in sortedFiles)
 				{
 					var fileName = Path.GetFileName(file);
 					if (_stage == 1 && fileName.StartsWith("optimal_strategies.") && !fileName.Contains("stage"))
